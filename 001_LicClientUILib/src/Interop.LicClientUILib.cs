@@ -160,7 +160,7 @@ namespace LicClientUILib {
   [ClassInterface(ClassInterfaceType.None)]
   [ComSourceInterfaces("LicClientUILib._IClientAppEvents\0\0")]
   [TypeLibType(TypeLibTypeFlags.FCanCreate)]
-  public class ClientAppClass : IClientApp, ClientApp, _IClientAppEvents_Event {
+  public partial class ClientAppClass : IClientApp, ClientApp, _IClientAppEvents_Event {
 
     /// <summary>
     /// Every member is an extern stub: because the class is ComImport, the runtime forwards each

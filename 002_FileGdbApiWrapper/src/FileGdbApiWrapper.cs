@@ -242,7 +242,7 @@ namespace FileGdbApiWrapper
                     //When ESRI API opens a feature Dataset the table name has a "\" in front of it, so we just need to add "\" to the table name as well.
                     desXml = gdb.GetDatasetDefinition(@"\" + tableName, "Feature Class");
                 }
-                string geometryType = System.Xml.Linq.XElement.Parse(desXml).Element("ShapeType").Value.Replace("esriGeometry", string.Empty);
+                string geometryType = System.Xml.Linq.XElement.Parse(desXml).Element("ShapeType").Value.Replace("esriGeometry", string.Empty).Replace("Polyline", "Line");
 
                 return (WellKnownType)Enum.Parse(typeof(WellKnownType), geometryType);
             }
