@@ -54,8 +54,8 @@ namespace Esri.FileGDB
             string name = definition.Element("Name").Value;
             string datasetType = definition.Element("ShapeType") != null ? "Feature Class" : "Table";
             Execute("INSERT INTO GDB_Items (Name, DatasetType, Definition) VALUES ($p0, $p1, $p2)", name, datasetType, xml);
-            var columns = definition.Descendants("Field").Select(field => AddFieldDefinition(name, field));
-            Execute("CREATE TABLE " + Quote(name) + " (" + string.Join(", ", columns.ToList()) + ")");
+            var columns = definition.Descendants("Field").Select(field => AddFieldDefinition(name, field)).ToList();
+            Execute("CREATE TABLE " + Quote(name) + " (" + string.Join(", ", columns) + ")");
             return new Table(this, name);
         }
 

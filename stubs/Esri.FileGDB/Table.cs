@@ -34,8 +34,8 @@ namespace Esri.FileGDB
             get
             {
                 string shape = Geodatabase.Quote(FieldInformation.GetFieldName(FieldType.Geometry));
-                var extent = geodatabase.Query("SELECT MIN(gdb_extent(" + shape + ", 0)), MIN(gdb_extent(" + shape + ", 1)), MAX(gdb_extent(" + shape + ", 2)), MAX(gdb_extent(" + shape + ", 3)) FROM " + Geodatabase.Quote(name), null)[0];
-                var values = extent.Values.Values.Select(value => value == null ? double.NaN : (double)value).ToArray();
+                var extent = geodatabase.Query("SELECT MIN(gdb_extent(" + shape + ", 0)) AS xMin, MIN(gdb_extent(" + shape + ", 1)) AS yMin, MAX(gdb_extent(" + shape + ", 2)) AS xMax, MAX(gdb_extent(" + shape + ", 3)) AS yMax FROM " + Geodatabase.Quote(name), null)[0];
+                var values = new[] { "xMin", "yMin", "xMax", "yMax" }.Select(bound => extent.IsNull(bound) ? double.NaN : extent.GetDouble(bound)).ToArray();
                 return new Envelope(values[0], values[1], values[2], values[3]);
             }
         }
@@ -94,7 +94,7 @@ namespace Esri.FileGDB
         /// <summary>Inserts the row's values of this table's fields; the OID is given anew.</summary>
         public void Insert(Row row)
         {
-            var names = FieldNames(row);
+            var names = FieldNames(FieldInformation, row);
             if (names.Count == 0)
                 geodatabase.Execute("INSERT INTO " + Geodatabase.Quote(name) + " DEFAULT VALUES");
             else
@@ -103,9 +103,10 @@ namespace Esri.FileGDB
 
         public void Update(Row row)
         {
-            var names = FieldNames(row);
+            var fields = FieldInformation;
+            var names = FieldNames(fields, row);
             var values = names.Select(field => row.Values[field]).Append(row.GetOID()).ToArray();
-            geodatabase.Execute("UPDATE " + Geodatabase.Quote(name) + " SET " + string.Join(", ", names.Select((field, i) => Geodatabase.Quote(field) + " = $p" + i)) + " WHERE " + Geodatabase.Quote(FieldInformation.GetFieldName(FieldType.OID)) + " = $p" + names.Count, values);
+            geodatabase.Execute("UPDATE " + Geodatabase.Quote(name) + " SET " + string.Join(", ", names.Select((field, i) => Geodatabase.Quote(field) + " = $p" + i)) + " WHERE " + Geodatabase.Quote(fields.GetFieldName(FieldType.OID)) + " = $p" + names.Count, values);
         }
 
         public void Delete(Row row)
@@ -131,9 +132,8 @@ namespace Esri.FileGDB
         {
         }
 
-        private List<string> FieldNames(Row row)
+        private static List<string> FieldNames(FieldInfo fields, Row row)
         {
-            var fields = FieldInformation;
             var names = new List<string>();
             for (int i = 0; i < fields.Count; i++)
                 if (fields.GetFieldType(i) != FieldType.OID && row.Values.ContainsKey(fields.GetFieldName(i)))
