@@ -111,6 +111,7 @@ public class FileGdbTests : IDisposable
         Assert.Equal(new[] { "OBJECTID", "SHAPE", "NAME", "POP" }, Wrapper.GetFieldNames(gdbPath, "cities"));
         Assert.Equal("1:Oslo,2:Rome,3:Lima", Names(cities.GetAllFeatures(Columns)));
         Assert.False(Directory.Exists(Path.Combine(folder, "temp_test.gdb")));
+        Assert.ThrowsAny<Exception>(() => cities.EditColumnName("NOSUCH", new FeatureSourceColumn("OTHER", "String", 20)));
     }
 
     [Fact]
@@ -118,12 +119,12 @@ public class FileGdbTests : IDisposable
     {
         var result = new TransactionResult();
 
-        cities.ProcessDeleteBuffer(new Collection<string> { "2" }, result);
+        cities.ProcessDeleteBuffer(new Collection<string> { "2", "3" }, result);
         cities.ProcessDeleteBuffer(new Collection<string> { "x" }, result);
 
-        Assert.Equal((1, 1), (result.TotalSuccessCount, result.TotalFailureCount));
+        Assert.Equal((2, 1), (result.TotalSuccessCount, result.TotalFailureCount));
         Assert.Contains("x", result.FailureReasons.Keys);
-        Assert.Equal("1:Oslo,3:Lima", Names(cities.GetAllFeatures(Columns)));
+        Assert.Equal("1:Oslo", Names(cities.GetAllFeatures(Columns)));
     }
 
     [Fact]
@@ -131,10 +132,10 @@ public class FileGdbTests : IDisposable
     {
         Assert.Equal(0, cities.ExecuteNonQuery("UPDATE cities SET POP = 1 WHERE OBJECTID = 2"));
         var table = cities.ExecuteQuery("SELECT * FROM cities WHERE POP < 1000000");
-        var first = (Feature)cities.ExecuteScalar("SELECT * FROM cities WHERE NAME = 'Lima'");
+        var count = cities.ExecuteScalar("SELECT COUNT(*) FROM cities WHERE POP < 1000000");
 
         Assert.Equal(new object[] { "1", "Point", "Oslo", "700000", "2", "Point", "Rome", "1" }, table.Rows.Cast<System.Data.DataRow>().SelectMany(r => r.ItemArray));
-        Assert.Equal(("3", "9700000"), (first.Id, first.ColumnValues["POP"]));
+        Assert.Equal("2", count);
     }
 
     [Fact]

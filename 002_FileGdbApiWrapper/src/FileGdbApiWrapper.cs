@@ -76,23 +76,23 @@ namespace FileGdbApiWrapper
 
         private static Table GetGeodatatable(string pathName, string tableName)
         {
-            var geodatabase = GetGeodatabase(pathName);
-
-            Dictionary<string, Table> geodatablesDic = null;
-
-            if (!geodatatableCaches.ContainsKey(geodatabase) || geodatatableCaches[geodatabase] == null)
-            {
-                geodatablesDic = new Dictionary<string, Table>();
-                geodatatableCaches[geodatabase] = geodatablesDic;
-            }
-            else
-                geodatablesDic = geodatatableCaches[geodatabase];
-
-            if (geodatablesDic.ContainsKey(tableName))
-                return geodatablesDic[tableName];
-
             lock (locker)
             {
+                var geodatabase = GetGeodatabase(pathName);
+
+                Dictionary<string, Table> geodatablesDic = null;
+
+                if (!geodatatableCaches.ContainsKey(geodatabase) || geodatatableCaches[geodatabase] == null)
+                {
+                    geodatablesDic = new Dictionary<string, Table>();
+                    geodatatableCaches[geodatabase] = geodatablesDic;
+                }
+                else
+                    geodatablesDic = geodatatableCaches[geodatabase];
+
+                if (geodatablesDic.ContainsKey(tableName))
+                    return geodatablesDic[tableName];
+
                 var geodatatable = geodatabase.OpenTable(tableName);
                 geodatablesDic[tableName] = geodatatable;
 
@@ -118,35 +118,40 @@ namespace FileGdbApiWrapper
                 var createTableXml = Templates.XmlTemplate.Replace("%Name%", tableName).Replace("%ShapeType%", geometryType);
 
                 Table table = gdb.CreateTable(createTableXml);
-                foreach (var column in columns)
+                try
                 {
-                    string columnXml = Templates.ColumnTemplate.Replace("%Name%", column.ColumnName);
-
-                    var xmlDoc = new XmlDocument();
-                    xmlDoc.Load(new StringReader(columnXml));
-
-                    var typeNode = xmlDoc.SelectSingleNode("//Type");
-                    var fieldType = GetEsriFieldTypeString(column.TypeName);
-                    typeNode.InnerText = fieldType;
-
-                    var lengthNode = xmlDoc.SelectSingleNode("//Length");
-                    lengthNode.InnerText = column.MaxLength.ToString();
-
-                    if (fieldType == "esriFieldTypeDate")
+                    foreach (var column in columns)
                     {
-                        var xmlElement = xmlDoc.SelectSingleNode("//DefaultValue");
-                        xmlElement.Attributes[0].Value = "xs:dateTime";
-                        xmlElement.InnerText = "0001-01-01T00:00:00";
+                        string columnXml = Templates.ColumnTemplate.Replace("%Name%", column.ColumnName);
+
+                        var xmlDoc = new XmlDocument();
+                        xmlDoc.Load(new StringReader(columnXml));
+
+                        var typeNode = xmlDoc.SelectSingleNode("//Type");
+                        var fieldType = GetEsriFieldTypeString(column.TypeName);
+                        typeNode.InnerText = fieldType;
+
+                        var lengthNode = xmlDoc.SelectSingleNode("//Length");
+                        lengthNode.InnerText = column.MaxLength.ToString();
+
+                        if (fieldType == "esriFieldTypeDate")
+                        {
+                            var xmlElement = xmlDoc.SelectSingleNode("//DefaultValue");
+                            xmlElement.Attributes[0].Value = "xs:dateTime";
+                            xmlElement.InnerText = "0001-01-01T00:00:00";
+                        }
+
+                        StringWriter stringWriter = new StringWriter();
+                        XmlTextWriter xmlTextWriter = new XmlTextWriter(stringWriter);
+                        xmlDoc.WriteTo(xmlTextWriter);
+
+                        table.AddField(stringWriter.ToString());
                     }
-
-                    StringWriter stringWriter = new StringWriter();
-                    XmlTextWriter xmlTextWriter = new XmlTextWriter(stringWriter);
-                    xmlDoc.WriteTo(xmlTextWriter);
-
-                    table.AddField(stringWriter.ToString());
                 }
-
-                table.Close();
+                finally
+                {
+                    table.Close();
+                }
             }
         }
 
@@ -180,6 +185,7 @@ namespace FileGdbApiWrapper
         {
             lock (locker)
             {
+                Geodatabase tempGeodatabase = null;
                 try
                 {
                     //Create a temp geodatabase
@@ -194,7 +200,7 @@ namespace FileGdbApiWrapper
                         File.Copy(temp.FullName, Path.Combine(tempPath, temp.Name));
                     }
 
-                    var tempGeodatabase = Geodatabase.Open(tempPath);
+                    tempGeodatabase = Geodatabase.Open(tempPath);
                     var tempGeodataTable = tempGeodatabase.OpenTable(tableName);
                     var curretGeodatatable = GetGeodatatable();
 
@@ -223,11 +229,17 @@ namespace FileGdbApiWrapper
                     curretGeodatatable.FreeWriteLock();
 
                     //Delete Temp Geodatabase
+                    tempGeodataTable.Close();
                     tempGeodatabase.Close();
                     Directory.Delete(tempPath, true);
                 }
                 catch
-                { }
+                {
+                    //Keep the temp Geodatabase, it may hold the only copy of the rows
+                    if (tempGeodatabase != null)
+                        tempGeodatabase.Close();
+                    throw;
+                }
             }
         }
 
@@ -464,6 +476,8 @@ namespace FileGdbApiWrapper
                     whereClause.Append(featureIdColumn + " = " + id ?? "");
                 itemCount++;
             }
+            if (itemCount == 0)
+                return new Collection<Feature>();
 
             //Get a array of return columns
             string returnColumns = SplitStrings(returningColumnNames, ",");
@@ -537,7 +551,7 @@ namespace FileGdbApiWrapper
                         }
                         isFirstFeature = false;
                     }
-                    result = ConvertRowToFeature(returnColumns, row);
+                    result = GetColumnValue(row, returnColumns[0]);
                     break;
                 }
             }
@@ -730,7 +744,7 @@ namespace FileGdbApiWrapper
             {
                 if (deleteBuffer.Count == 0) return;
 
-                string whereClause = featureIdColumn + "=" + deleteBuffer[0];
+                string whereClause = featureIdColumn + "=" + string.Join(" or " + featureIdColumn + "=", deleteBuffer);
 
                 lock (locker)
                 {
@@ -1007,24 +1021,24 @@ namespace FileGdbApiWrapper
 
         public static void DisposeGeodatatable(string path, string tableName)
         {
-            if (geodatabaseCaches.ContainsKey(path))
+            lock (locker)
             {
-                var geodatabase = geodatabaseCaches[path];
-                if (geodatatableCaches.ContainsKey(geodatabase))
+                if (geodatabaseCaches.ContainsKey(path))
                 {
-                    var geodatableDic = geodatatableCaches[geodatabase];
-                    if (geodatableDic.ContainsKey(tableName))
+                    var geodatabase = geodatabaseCaches[path];
+                    if (geodatatableCaches.ContainsKey(geodatabase))
                     {
-                        lock (locker)
+                        var geodatableDic = geodatatableCaches[geodatabase];
+                        if (geodatableDic.ContainsKey(tableName))
                         {
                             var geodatatable = geodatableDic[tableName];
                             geodatableDic.Remove(tableName);
                             geodatatable.Close();
                         }
-                    }
 
-                    if (geodatableDic.Count == 0)
-                        DisposeGeodatabase(path);
+                        if (geodatableDic.Count == 0)
+                            DisposeGeodatabase(path);
+                    }
                 }
             }
         }

@@ -72,7 +72,7 @@ Console.WriteLine("Delete: " + result.TotalSuccessCount + " done, " + result.Tot
 Console.WriteLine("ExecuteNonQuery: " + cities.ExecuteNonQuery("UPDATE cities SET POP = 0 WHERE OBJECTID = 2"));
 foreach (DataRow row in cities.ExecuteQuery("SELECT * FROM cities").Rows)
     Console.WriteLine("ExecuteQuery: " + string.Join(", ", row.ItemArray));
-Print("ExecuteScalar", new[] { (Feature)cities.ExecuteScalar("SELECT * FROM cities WHERE POP > 100000") });
+Console.WriteLine("ExecuteScalar: " + cities.ExecuteScalar("SELECT COUNT(*) FROM cities WHERE POP > 100000"));
 
 var points = new List<Point> { new Point(1, 2), new Point(3, 4) };
 Console.WriteLine("Vertices: " + string.Join(" ", Wrapper.ConvertPointsToVertices(points).Select(v => v.X + "," + v.Y)) + "; from array: " + Wrapper.ConvertPointsToVertices(points.ToArray()).Count);
