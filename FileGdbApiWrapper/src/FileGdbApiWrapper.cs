@@ -80,21 +80,21 @@ namespace FileGdbApiWrapper
             {
                 var geodatabase = GetGeodatabase(pathName);
 
-                Dictionary<string, Table> geodatablesDic = null;
+                Dictionary<string, Table> geodatatablesDic = null;
 
                 if (!geodatatableCaches.ContainsKey(geodatabase) || geodatatableCaches[geodatabase] == null)
                 {
-                    geodatablesDic = new Dictionary<string, Table>();
-                    geodatatableCaches[geodatabase] = geodatablesDic;
+                    geodatatablesDic = new Dictionary<string, Table>();
+                    geodatatableCaches[geodatabase] = geodatatablesDic;
                 }
                 else
-                    geodatablesDic = geodatatableCaches[geodatabase];
+                    geodatatablesDic = geodatatableCaches[geodatabase];
 
-                if (geodatablesDic.ContainsKey(tableName))
-                    return geodatablesDic[tableName];
+                if (geodatatablesDic.ContainsKey(tableName))
+                    return geodatatablesDic[tableName];
 
                 var geodatatable = geodatabase.OpenTable(tableName);
-                geodatablesDic[tableName] = geodatatable;
+                geodatatablesDic[tableName] = geodatatable;
 
                 return geodatatable;
             }
@@ -202,31 +202,31 @@ namespace FileGdbApiWrapper
 
                     tempGeodatabase = Geodatabase.Open(tempPath);
                     var tempGeodataTable = tempGeodatabase.OpenTable(tableName);
-                    var curretGeodatatable = GetGeodatatable();
+                    var currentGeodatatable = GetGeodatatable();
 
                     //Delete the old field and all rows in the current table
-                    curretGeodatatable.DeleteField(oldColumnName);
-                    curretGeodatatable.LoadOnlyMode(true);
-                    curretGeodatatable.SetWriteLock();
-                    var oldRows = curretGeodatatable.Search("*", "", RowInstance.FileGDBRowRecycling);
+                    currentGeodatatable.DeleteField(oldColumnName);
+                    currentGeodatatable.LoadOnlyMode(true);
+                    currentGeodatatable.SetWriteLock();
+                    var oldRows = currentGeodatatable.Search("*", "", RowInstance.FileGDBRowRecycling);
                     foreach (var row in oldRows)
                     {
-                        curretGeodatatable.Delete(row);
+                        currentGeodatatable.Delete(row);
                     }
-                    curretGeodatatable.LoadOnlyMode(false);
-                    curretGeodatatable.FreeWriteLock();
+                    currentGeodatatable.LoadOnlyMode(false);
+                    currentGeodatatable.FreeWriteLock();
 
                     //Add the new field, load data from the temp Geodatabase
                     AddColumnName(newColumn);
-                    curretGeodatatable.LoadOnlyMode(true);
-                    curretGeodatatable.SetWriteLock();
+                    currentGeodatatable.LoadOnlyMode(true);
+                    currentGeodatatable.SetWriteLock();
                     var rows = tempGeodataTable.Search("*", "", RowInstance.FileGDBRowRecycling);
                     foreach (var row in rows)
                     {
-                        curretGeodatatable.Insert(row);
+                        currentGeodatatable.Insert(row);
                     }
-                    curretGeodatatable.LoadOnlyMode(false);
-                    curretGeodatatable.FreeWriteLock();
+                    currentGeodatatable.LoadOnlyMode(false);
+                    currentGeodatatable.FreeWriteLock();
 
                     //Delete Temp Geodatabase
                     tempGeodataTable.Close();
@@ -390,13 +390,13 @@ namespace FileGdbApiWrapper
                 string returnColumn = SplitStrings(returningColumnNames, ",");
                 var resultRows = geodatatable.Search(returnColumn, "", RowInstance.FileGDBRowRecycling);
                 Collection<Feature> features = new Collection<Feature>();
-                var geoColumName = getGeometryClumn(geodatatable.FieldInformation);
+                var geometryColumnName = GetGeometryColumn(geodatatable.FieldInformation);
 
-                if (geoColumName != string.Empty)
+                if (geometryColumnName != string.Empty)
                 {
                     foreach (var row in resultRows)
                     {
-                        if (row.IsNull(geoColumName))
+                        if (row.IsNull(geometryColumnName))
                             continue;
                         Feature feature = ConvertRowToFeature(returningColumnNames, row);
                         features.Add(feature);
@@ -424,12 +424,12 @@ namespace FileGdbApiWrapper
 
                 //Convert Features
                 Collection<Feature> results = new Collection<Feature>();
-                var geoColumName = getGeometryClumn(table.FieldInformation);
-                if (geoColumName != string.Empty)
+                var geometryColumnName = GetGeometryColumn(table.FieldInformation);
+                if (geometryColumnName != string.Empty)
                 {
                     foreach (var row in rows)
                     {
-                        if (row.IsNull(geoColumName))
+                        if (row.IsNull(geometryColumnName))
                             continue;
                         Feature feature = ConvertRowToFeature(returningColumnNames, row);
                         results.Add(feature);
@@ -510,7 +510,7 @@ namespace FileGdbApiWrapper
             var gdb = GetGeodatabase();
 
             Collection<Feature> features = new Collection<Feature>();
-            Collection<string> returningClumns = new Collection<string>();
+            Collection<string> returningColumns = new Collection<string>();
 
             bool isFirstFeature = true;
 
@@ -522,14 +522,14 @@ namespace FileGdbApiWrapper
                     {
                         for (int i = 0; i < row.FieldInformation.Count; i++)
                         {
-                            returningClumns.Add(row.FieldInformation.GetFieldName(i));
+                            returningColumns.Add(row.FieldInformation.GetFieldName(i));
                         }
                         isFirstFeature = false;
                     }
-                    features.Add(ConvertRowToFeature(returningClumns, row));
+                    features.Add(ConvertRowToFeature(returningColumns, row));
                 }
             }
-            return MapEngine.LoadDataTable(features, returningClumns);
+            return MapEngine.LoadDataTable(features, returningColumns);
         }
 
         public object ExecuteScalar(string sqlStatement)
@@ -586,16 +586,16 @@ namespace FileGdbApiWrapper
         {
             lock (locker)
             {
-                WellKnownType wellknowType = WellKnownType.Invalid;
+                WellKnownType wellKnownType = WellKnownType.Invalid;
                 var geodatatable = GetGeodatatable();
                 var rows = geodatatable.Search("*", "", RowInstance.FileGDBRowRecycling);
                 foreach (var item in rows)
                 {
-                    wellknowType = ConvertRowToFeature(new Collection<string>(), item).GetWellKnownType();
+                    wellKnownType = ConvertRowToFeature(new Collection<string>(), item).GetWellKnownType();
                     break;
                 }
 
-                return wellknowType;
+                return wellKnownType;
             }
         }
 
@@ -854,12 +854,12 @@ namespace FileGdbApiWrapper
 
                 //Esri Multipoint becomes a WellKnownType Multipoint
                 case GeometryType.Multipoint:
-                    int pointCountLine = BitConverter.ToInt32(originalFeatureBytes, 36);
-                    featureBytes = new Byte[9 + pointCountLine * 21];
+                    int pointCount = BitConverter.ToInt32(originalFeatureBytes, 36);
+                    featureBytes = new Byte[9 + pointCount * 21];
                     featureBytes[0] = 1;
                     featureBytes[1] = 4;
-                    Array.Copy(BitConverter.GetBytes(pointCountLine), 0, featureBytes, 5, 4);
-                    for (int i = 0; i < pointCountLine; i++)
+                    Array.Copy(BitConverter.GetBytes(pointCount), 0, featureBytes, 5, 4);
+                    for (int i = 0; i < pointCount; i++)
                     {
                         int pos = 9 + i * 21;
                         featureBytes[pos] = 1;
@@ -873,14 +873,14 @@ namespace FileGdbApiWrapper
                 //Esri Polyline becomes a WellKnownType Line or Multiline
                 case GeometryType.Polyline:
                     int numParts = BitConverter.ToInt32(originalFeatureBytes, 36);
-                    int pointCountPolygon = BitConverter.ToInt32(originalFeatureBytes, 40);
+                    int numPoints = BitConverter.ToInt32(originalFeatureBytes, 40);
                     if (numParts == 1)
                     {
-                        featureBytes = new Byte[9 + 16 * pointCountPolygon];
+                        featureBytes = new Byte[9 + 16 * numPoints];
                         featureBytes[0] = 1;
                         featureBytes[1] = 2;
-                        Array.Copy(BitConverter.GetBytes(pointCountPolygon), 0, featureBytes, 5, 4);
-                        for (int j = 0; j < pointCountPolygon; j++)
+                        Array.Copy(BitConverter.GetBytes(numPoints), 0, featureBytes, 5, 4);
+                        for (int j = 0; j < numPoints; j++)
                         {
                             Array.Copy(originalFeatureBytes, 48 + j * 16, featureBytes, 9 + j * 16, 16);
                         }
@@ -889,7 +889,7 @@ namespace FileGdbApiWrapper
                     }
                     else
                     {
-                        featureBytes = new Byte[9 + 9 * numParts + pointCountPolygon * 16];
+                        featureBytes = new Byte[9 + 9 * numParts + numPoints * 16];
                         featureBytes[0] = 1;
                         featureBytes[1] = 5;
                         Array.Copy(BitConverter.GetBytes(numParts), 0, featureBytes, 5, 4);
@@ -909,14 +909,14 @@ namespace FileGdbApiWrapper
                             startIndex = endIndex;
                         }
 
-                        int endIndexLastPart = pointCountPolygon - startIndex;
-                        int indexOflastPart = featureBytes.Length - 9 - endIndexLastPart * 16;
-                        featureBytes[indexOflastPart] = 1;
-                        featureBytes[indexOflastPart + 1] = 2;
-                        Array.Copy(BitConverter.GetBytes(endIndexLastPart), 0, featureBytes, indexOflastPart + 5, 4);
+                        int endIndexLastPart = numPoints - startIndex;
+                        int indexOfLastPart = featureBytes.Length - 9 - endIndexLastPart * 16;
+                        featureBytes[indexOfLastPart] = 1;
+                        featureBytes[indexOfLastPart + 1] = 2;
+                        Array.Copy(BitConverter.GetBytes(endIndexLastPart), 0, featureBytes, indexOfLastPart + 5, 4);
                         for (int i = 0; i < endIndexLastPart; i++)
                         {
-                            Array.Copy(originalFeatureBytes, originalFeatureBytes.Length - endIndexLastPart * 16 + i * 16, featureBytes, indexOflastPart + 9 + i * 16, 16);
+                            Array.Copy(originalFeatureBytes, originalFeatureBytes.Length - endIndexLastPart * 16 + i * 16, featureBytes, indexOfLastPart + 9 + i * 16, 16);
                         }
 
                         convertedFeature = new Feature(featureBytes);
@@ -925,29 +925,29 @@ namespace FileGdbApiWrapper
 
                 //Esri Polygon becomes a WellKnownType Polygon
                 case GeometryType.Polygon:
-                    int pointCountMutipoint = BitConverter.ToInt32(originalFeatureBytes, 36);
-                    int numPointsMutipoint = BitConverter.ToInt32(originalFeatureBytes, 40);
+                    int numPolygonParts = BitConverter.ToInt32(originalFeatureBytes, 36);
+                    int numPolygonPoints = BitConverter.ToInt32(originalFeatureBytes, 40);
 
-                    featureBytes = new Byte[9 + 4 * pointCountMutipoint + 16 * numPointsMutipoint];
+                    featureBytes = new Byte[9 + 4 * numPolygonParts + 16 * numPolygonPoints];
                     featureBytes[0] = 1;
                     featureBytes[1] = 3;
-                    Array.Copy(BitConverter.GetBytes(pointCountMutipoint), 0, featureBytes, 5, 4);
+                    Array.Copy(BitConverter.GetBytes(numPolygonParts), 0, featureBytes, 5, 4);
 
-                    int pointsIndex = 44 + (pointCountMutipoint) * 4;
-                    int startIndexMutipoint = 0;
+                    int pointsIndex = 44 + (numPolygonParts) * 4;
+                    int startIndexPolygon = 0;
                     int pos1 = 9;
-                    for (int i = 0; i < pointCountMutipoint; i++)
+                    for (int i = 0; i < numPolygonParts; i++)
                     {
                         int pointCountInPart = 0;
-                        if (i < pointCountMutipoint - 1)
+                        if (i < numPolygonParts - 1)
                         {
                             int endIndexPart = BitConverter.ToInt32(originalFeatureBytes, 44 + ((i + 1) * 4));
-                            pointCountInPart = endIndexPart - startIndexMutipoint;
-                            startIndexMutipoint = endIndexPart;
+                            pointCountInPart = endIndexPart - startIndexPolygon;
+                            startIndexPolygon = endIndexPart;
                         }
                         else
                         {
-                            pointCountInPart = numPointsMutipoint - BitConverter.ToInt32(originalFeatureBytes, 44 + (i * 4));
+                            pointCountInPart = numPolygonPoints - BitConverter.ToInt32(originalFeatureBytes, 44 + (i * 4));
                         }
 
                         Array.Copy(BitConverter.GetBytes(pointCountInPart), 0, featureBytes, pos1, 4);
@@ -973,12 +973,12 @@ namespace FileGdbApiWrapper
             return convertedFeature;
         }
 
-        public static Point[] ConvertVerticesToPoints(Collection<Vertex> vertexs)
+        public static Point[] ConvertVerticesToPoints(Collection<Vertex> vertices)
         {
-            Point[] points = new Point[vertexs.Count];
+            Point[] points = new Point[vertices.Count];
             for (int i = 0; i < points.Count(); i++)
             {
-                points[i] = new Point(vertexs[i].X, vertexs[i].Y);
+                points[i] = new Point(vertices[i].X, vertices[i].Y);
             }
             return points;
         }
@@ -1028,15 +1028,15 @@ namespace FileGdbApiWrapper
                     var geodatabase = geodatabaseCaches[path];
                     if (geodatatableCaches.ContainsKey(geodatabase))
                     {
-                        var geodatableDic = geodatatableCaches[geodatabase];
-                        if (geodatableDic.ContainsKey(tableName))
+                        var geodatatablesDic = geodatatableCaches[geodatabase];
+                        if (geodatatablesDic.ContainsKey(tableName))
                         {
-                            var geodatatable = geodatableDic[tableName];
-                            geodatableDic.Remove(tableName);
+                            var geodatatable = geodatatablesDic[tableName];
+                            geodatatablesDic.Remove(tableName);
                             geodatatable.Close();
                         }
 
-                        if (geodatableDic.Count == 0)
+                        if (geodatatablesDic.Count == 0)
                             DisposeGeodatabase(path);
                     }
                 }
@@ -1159,7 +1159,7 @@ namespace FileGdbApiWrapper
             return field.ToString();
         }
 
-        private string getGeometryClumn(Esri.FileGDB.FieldInfo fieldInfo)
+        private string GetGeometryColumn(Esri.FileGDB.FieldInfo fieldInfo)
         {
             string returnValue = string.Empty;
             for (int i = 0; i < fieldInfo.Count; i++)
