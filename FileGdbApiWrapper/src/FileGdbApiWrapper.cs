@@ -272,7 +272,7 @@ namespace FileGdbApiWrapper
                 string desXml = string.Empty;
                 lock (locker)
                 {
-                    desXml = gdb.GetDatasetDefinition(@"\" + tableName, "Feature Class"); ;
+                    desXml = gdb.GetDatasetDefinition(@"\" + tableName, "Feature Class");
                 }
 
                 string prjContent = System.Xml.Linq.XElement.Parse(desXml).Element("SpatialReference").Element("WKT").Value;
@@ -327,7 +327,7 @@ namespace FileGdbApiWrapper
                 Collection<string> fieldNames = new Collection<string>();
                 for (int i = 0; i < geodatatable.FieldInformation.Count; i++)
                 {
-                    fieldNames.Add((geodatatable.FieldInformation.GetFieldName(i)));
+                    fieldNames.Add(geodatatable.FieldInformation.GetFieldName(i));
                 }
                 return fieldNames;
             }
@@ -417,9 +417,7 @@ namespace FileGdbApiWrapper
             {
                 //Search Features
                 var table = GetGeodatatable();
-                RowCollection rows = null;
-
-                rows = table.Search(returnColumns, "", envelope, RowInstance.FileGDBRowRecycling);
+                var rows = table.Search(returnColumns, "", envelope, RowInstance.FileGDBRowRecycling);
 
 
                 //Convert Features
@@ -473,7 +471,7 @@ namespace FileGdbApiWrapper
                     whereClause.Append(featureIdColumn + " = " + id + " or ");
                 }
                 else
-                    whereClause.Append(featureIdColumn + " = " + id ?? "");
+                    whereClause.Append(featureIdColumn + " = " + id);
                 itemCount++;
             }
             if (itemCount == 0)
@@ -933,7 +931,7 @@ namespace FileGdbApiWrapper
                     featureBytes[1] = 3;
                     Array.Copy(BitConverter.GetBytes(numPolygonParts), 0, featureBytes, 5, 4);
 
-                    int pointsIndex = 44 + (numPolygonParts) * 4;
+                    int pointsIndex = 44 + numPolygonParts * 4;
                     int startIndexPolygon = 0;
                     int pos1 = 9;
                     for (int i = 0; i < numPolygonParts; i++)
