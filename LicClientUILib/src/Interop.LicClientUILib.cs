@@ -682,9 +682,9 @@ namespace LicClientUILib {
 
       // FindConnectionPoint throws if the container does not offer a connection point for this
       // events interface, and the exception leaves both fields unchanged.
-      var eventsGuid = new Guid(new byte[] { (byte)0xB1, (byte)0x57, (byte)0x54, (byte)0x19, (byte)0x3A, (byte)0x35, (byte)0x25, (byte)0x42, (byte)0xB0, (byte)0xD8, (byte)0x7E, (byte)0x81, (byte)0x40, (byte)0x66, (byte)0x0F, (byte)0x76 });
+      var eventsGuid = typeof(_IClientAppEvents).GUID;
       ((System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)m_wkConnectionPointContainer.Target).FindConnectionPoint(ref eventsGuid, out connectionPoint);
-      m_ConnectionPoint = (System.Runtime.InteropServices.ComTypes.IConnectionPoint)connectionPoint;
+      m_ConnectionPoint = connectionPoint;
       // A fresh list is created each time Init runs, so helpers from an earlier connection never
       // carry over.
       m_aEventSinkHelpers = new System.Collections.ArrayList();
